@@ -95,14 +95,14 @@ namespace MineshaftElevatorMusic
                 "ClipNameWhitelist",
                 "",
                 "Optional comma-separated list of exact clip name fragments to match (higher priority than keywords).");
-            _clipNameWhitelist = SplitKeywords(_clipWhitelistEntry.Value);
+            _clipNameWhitelist = SplitKeywords(_clipWhitelistEntry.Value, false);
 
             _objectWhitelistEntry = Config.Bind(
                 "General",
                 "ObjectNameWhitelist",
                 "",
                 "Optional comma-separated list of object name fragments to match (higher priority than keywords).");
-            _objectNameWhitelist = SplitKeywords(_objectWhitelistEntry.Value);
+            _objectNameWhitelist = SplitKeywords(_objectWhitelistEntry.Value, false);
 
             _startWindowEntry = Config.Bind(
                 "General",
@@ -139,8 +139,8 @@ namespace MineshaftElevatorMusic
             // restart. The float and string values go through the same clamp and split as the
             // initial read.
             _vanillaKeywordsEntry.SettingChanged += (_, __) => _vanillaNameKeywords = SplitKeywords(_vanillaKeywordsEntry.Value);
-            _clipWhitelistEntry.SettingChanged += (_, __) => _clipNameWhitelist = SplitKeywords(_clipWhitelistEntry.Value);
-            _objectWhitelistEntry.SettingChanged += (_, __) => _objectNameWhitelist = SplitKeywords(_objectWhitelistEntry.Value);
+            _clipWhitelistEntry.SettingChanged += (_, __) => _clipNameWhitelist = SplitKeywords(_clipWhitelistEntry.Value, false);
+            _objectWhitelistEntry.SettingChanged += (_, __) => _objectNameWhitelist = SplitKeywords(_objectWhitelistEntry.Value, false);
             _startWindowEntry.SettingChanged += (_, __) => _vanillaStartWindow = Mathf.Clamp(_startWindowEntry.Value, 0.01f, 1.0f);
             _requirePlayingEntry.SettingChanged += (_, __) => _requireElevatorActive = _requirePlayingEntry.Value;
             _replaceAnyEntry.SettingChanged += (_, __) => _replaceAnyPlayingInMineshaft = _replaceAnyEntry.Value;
@@ -283,8 +283,7 @@ namespace MineshaftElevatorMusic
 
         /// <summary>
         /// Includes inactive objects and returns the first match in Unity's search order. With
-        /// ReplaceAnyPlayingInMineshaft, any source with a clip counts, whether or not it is
-        /// playing.
+        /// ReplaceAnyPlayingInMineshaft, the first playing source with a clip counts too.
         /// </summary>
         private AudioSource FindElevatorAudioSource()
         {
@@ -298,7 +297,7 @@ namespace MineshaftElevatorMusic
                 string clipName = source.clip.name ?? string.Empty;
                 string objName = source.gameObject != null ? source.gameObject.name : string.Empty;
 
-                if (IsCandidateNames(clipName, objName) || _replaceAnyPlayingInMineshaft)
+                if (IsCandidateNames(clipName, objName) || (_replaceAnyPlayingInMineshaft && source.isPlaying))
                 {
                     string current = objName + " / " + clipName;
                     // Logs only when the candidate changes, so a search each frame does not flood
@@ -664,12 +663,13 @@ namespace MineshaftElevatorMusic
             }
         }
 
-        private string[] SplitKeywords(string value)
+        private string[] SplitKeywords(string value, bool fallBackToBuiltIn = true)
         {
-            // Empty input or all-empty tokens fall back to the built-in keywords. That suits the
-            // keyword list, but it also makes a blank whitelist match those same keywords.
+            // Empty input or all-empty tokens fall back to the built-in keywords for the keyword
+            // list; a blank whitelist gives no tokens, so it matches nothing.
+            string[] fallback = fallBackToBuiltIn ? new[] { "elevator", "mineshaft", "mine" } : Array.Empty<string>();
             if (string.IsNullOrWhiteSpace(value))
-                return new[] { "elevator", "mineshaft", "mine" };
+                return fallback;
 
             string[] raw = value.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
             for (int i = 0; i < raw.Length; i++)
@@ -679,7 +679,7 @@ namespace MineshaftElevatorMusic
                 raw[i] = raw[i].Trim().ToLowerInvariant();
             }
 
-            return raw.Length > 0 ? raw : new[] { "elevator", "mineshaft", "mine" };
+            return raw.Length > 0 ? raw : fallback;
         }
 
         private bool MatchesAny(string value, string[] tokens)
