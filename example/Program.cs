@@ -70,6 +70,7 @@ public static class Program
         Console.WriteLine($"Host on port {network.Port}, waiting for {clients} client(s).");
         while (network.ConnectedClientsIds.Count <= clients)
             RunFrames(0.1);
+        // Lets each client's plugin register its message handler before the first ride.
         RunFrames(0.5);
 
         var played = new List<string>();
