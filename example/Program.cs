@@ -21,13 +21,15 @@ public static class Program
             Host(Arg(1, 0), Arg(2, 3), Arg(3, 7777));
     }
 
-    /// <summary>Opens the game at its menu, loads the plugin as the mod loader does, then creates the network.</summary>
+    /// <summary>Opens the game at its menu, loads the plugin as the mod loader does, then creates the network
+    /// and shows the menu for a moment before a session starts.</summary>
     public static NetworkManager Boot(int port)
     {
         SceneManager.LoadScene("MainMenu", LoadSceneMode.Single);
         new GameObject("BepInEx_Manager").AddComponent<Plugin>();
         NetworkManager network = new GameObject("NetworkManager").AddComponent<NetworkManager>();
         network.Port = port;
+        RunFrames(0.1);
         return network;
     }
 

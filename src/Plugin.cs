@@ -166,28 +166,27 @@ namespace MineshaftElevatorMusic
         }
 
         /// <summary>
-        /// Clients need the handler before the host sends anything. If NetworkManager does not
-        /// exist yet, registration is retried each frame until it does.
+        /// Clients need the handler before the host sends anything. The messaging manager exists
+        /// only once a session starts, and each new session brings a new one, so it is checked
+        /// each frame and the handler registered again whenever it changes.
         /// </summary>
         private void RegisterNetcodeHandler()
         {
-            if (NetworkManager.Singleton == null)
-            {
-                StartCoroutine(WaitForNetworkManager());
-                return;
-            }
-
-            NetworkManager.Singleton.CustomMessagingManager
-                .RegisterNamedMessageHandler(MessageName, OnSyncMessage);
+            StartCoroutine(WaitForNetworkManager());
         }
 
         private IEnumerator WaitForNetworkManager()
         {
-            while (NetworkManager.Singleton == null)
-                yield return null;
+            CustomMessagingManager registered = null;
+            while (true)
+            {
+                while (NetworkManager.Singleton == null || NetworkManager.Singleton.CustomMessagingManager == null
+                    || NetworkManager.Singleton.CustomMessagingManager == registered)
+                    yield return null;
 
-            NetworkManager.Singleton.CustomMessagingManager
-                .RegisterNamedMessageHandler(MessageName, OnSyncMessage);
+                registered = NetworkManager.Singleton.CustomMessagingManager;
+                registered.RegisterNamedMessageHandler(MessageName, OnSyncMessage);
+            }
         }
 
         /// <summary>
@@ -605,8 +604,9 @@ namespace MineshaftElevatorMusic
             int currentClipId = source.clip.GetInstanceID();
             double now = AudioSettings.dspTime;
 
-            // Trigger if clip changed, or if the clip is near its start (start of the ride).
-            if (currentClipId != _lastVanillaClipId || source.time <= _vanillaStartWindow)
+            // Trigger near the clip's start if the clip changed or the last trigger is older than
+            // the window (a new ride); a start stays in the window for several frames but fires once.
+            if (currentClipId != _lastVanillaClipId || now - _lastVanillaStartDspTime > _vanillaStartWindow)
             {
                 if (source.time <= _vanillaStartWindow)
                 {

@@ -26,7 +26,8 @@ namespace Unity.Netcode
 
     /// <summary>
     /// Messages from the host are read on a socket thread and handed to their handlers in Update,
-    /// during the frame step on the main thread.
+    /// during the frame step on the main thread. CustomMessagingManager is null until StartHost or
+    /// StartClient, each of which makes a new one for its session.
     /// </summary>
     public class NetworkManager : MonoBehaviour
     {
@@ -56,7 +57,6 @@ namespace Unity.Netcode
         private void Awake()
         {
             Singleton = this;
-            CustomMessagingManager = new CustomMessagingManager(this);
         }
 
         /// <summary>Listens at Address and Port (0 takes a free one); each client gets the next id and is told it.</summary>
@@ -66,6 +66,7 @@ namespace Unity.Netcode
             listener.Start();
             Port = ((IPEndPoint)listener.LocalEndpoint).Port;
             IsHost = true;
+            CustomMessagingManager = new CustomMessagingManager(this);
             new Thread(() =>
             {
                 while (true)
@@ -88,6 +89,7 @@ namespace Unity.Netcode
             var reader = new BinaryReader(new TcpClient(Address, Port).GetStream());
             LocalClientId = reader.ReadUInt64();
             IsConnectedClient = true;
+            CustomMessagingManager = new CustomMessagingManager(this);
             new Thread(() =>
             {
                 try

@@ -64,7 +64,8 @@ namespace UnityEngine
     {
         private readonly List<Routine> _routines = new List<Routine>();
 
-        /// <summary>Runs the first step at once; the rest run in later frames.</summary>
+        /// <summary>Runs the first step at once; the rest run in later frames, and a yielded
+        /// AsyncOperation resumes it no sooner than the next frame.</summary>
         public void StartCoroutine(IEnumerator routine)
         {
             var started = new Routine(routine);
@@ -120,11 +121,9 @@ namespace UnityEngine
                             double until = AudioSettings.dspTime + wait.Seconds;
                             _ready = () => AudioSettings.dspTime >= until;
                             return true;
-                        case AsyncOperation operation when !operation.isDone:
+                        case AsyncOperation operation:
                             _ready = () => operation.isDone;
                             return true;
-                        case AsyncOperation _:
-                            continue;
                         default:
                             _ready = () => true;
                             return true;

@@ -89,7 +89,7 @@ public class PluginTests : IDisposable
         AudioSource elevator = Program.LoadMineshaft();
 
         Assert.Equal("ElevatorRideMusic", Program.Ride(elevator));
-        Assert.Contains("No music files found. Put .ogg/.wav/.mp3 in the folder.", _log.ToString());
+        Assert.Single(_log.ToString().Split('\n'), l => l.Contains("No music files found. Put .ogg/.wav/.mp3 in the folder."));
 
         AddTracks(_game, "a.wav", "b.wav");
         Assert.Equal(new[] { "a.wav", "b.wav" }, new[] { Program.Ride(elevator), Program.Ride(elevator) }.OrderBy(n => n));
