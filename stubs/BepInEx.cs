@@ -28,7 +28,7 @@ namespace BepInEx
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public class BepInDependency : Attribute
     {
-        public enum DependencyFlags { HardDependency = 1, SoftDependency = 2 }
+        public enum DependencyFlags { SoftDependency = 2 }
 
         public BepInDependency(string DependencyGUID, DependencyFlags Flags) { }
     }

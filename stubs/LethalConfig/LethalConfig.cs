@@ -11,7 +11,6 @@ namespace LethalConfig
     {
         /// <summary>The menu's items, in the order they arrived.</summary>
         public static readonly List<BaseConfigItem> Items = new List<BaseConfigItem>();
-        private static readonly List<ConfigFile> QueuedFiles = new List<ConfigFile>();
 
         public static void AddConfigItem(object item)
         {
@@ -21,7 +20,10 @@ namespace LethalConfig
             Console.WriteLine($"LethalConfig: [{added.Options.Section}] {added.Options.Name} ({item.GetType().Name}{range})");
         }
 
-        public static void QueueCustomConfigFileForAutoGeneration(ConfigFile configFile) => QueuedFiles.Add(configFile);
+        /// <summary>The menu holds only the items added above, so a queued file adds nothing.</summary>
+        public static void QueueCustomConfigFileForAutoGeneration(ConfigFile configFile)
+        {
+        }
 
         public static void SetModDescription(string description) => Console.WriteLine($"LethalConfig: mod description: {description}");
     }
