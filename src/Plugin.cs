@@ -60,7 +60,7 @@ namespace MineshaftElevatorMusic
         /// Overwritten in Awake from the config entry, clamped to 0.01 to 1.0 seconds.
         /// </summary>
         private float _vanillaStartWindow = 0.15f;
-        private bool _requireElevatorActive = true;
+        private bool _requireElevatorAudioPlaying = true;
         private bool _replaceAnyPlayingInMineshaft;
         private bool _enableDebugLogs;
         private string _lastCandidateName;
@@ -119,7 +119,7 @@ namespace MineshaftElevatorMusic
                 "RequireElevatorAudioPlaying",
                 true,
                 "If true, only attempts to replace when the vanilla elevator audio is actively playing.");
-            _requireElevatorActive = _requirePlayingEntry.Value;
+            _requireElevatorAudioPlaying = _requirePlayingEntry.Value;
 
             _replaceAnyEntry = Config.Bind(
                 "General",
@@ -142,7 +142,7 @@ namespace MineshaftElevatorMusic
             _clipWhitelistEntry.SettingChanged += (_, __) => _clipNameWhitelist = SplitKeywords(_clipWhitelistEntry.Value, false);
             _objectWhitelistEntry.SettingChanged += (_, __) => _objectNameWhitelist = SplitKeywords(_objectWhitelistEntry.Value, false);
             _startWindowEntry.SettingChanged += (_, __) => _vanillaStartWindow = Mathf.Clamp(_startWindowEntry.Value, 0.01f, 1.0f);
-            _requirePlayingEntry.SettingChanged += (_, __) => _requireElevatorActive = _requirePlayingEntry.Value;
+            _requirePlayingEntry.SettingChanged += (_, __) => _requireElevatorAudioPlaying = _requirePlayingEntry.Value;
             _replaceAnyEntry.SettingChanged += (_, __) => _replaceAnyPlayingInMineshaft = _replaceAnyEntry.Value;
             _debugEntry.SettingChanged += (_, __) => _enableDebugLogs = _debugEntry.Value;
 
@@ -231,7 +231,7 @@ namespace MineshaftElevatorMusic
 
             // When the vanilla or custom audio stops, the ride is treated as over. Clearing
             // _isPlayingCustom lets the next ride trigger again.
-            if (_requireElevatorActive && !_elevatorSource.isPlaying)
+            if (_requireElevatorAudioPlaying && !_elevatorSource.isPlaying)
             {
                 _isPlayingCustom = false;
                 _currentTrackName = null;
