@@ -321,7 +321,7 @@ namespace MineshaftElevatorMusic
         /// Keywords are already lower-case from SplitKeywords, so lowering the name gives a
         /// case-insensitive substring match.
         /// </summary>
-        private bool IsVanillaClip(string name)
+        private bool IsVanillaName(string name)
         {
             if (string.IsNullOrWhiteSpace(name))
                 return false;
@@ -361,7 +361,7 @@ namespace MineshaftElevatorMusic
             if (MatchesAny(objName, _objectNameWhitelist))
                 return true;
 
-            return IsVanillaClip(clipName) || IsVanillaClip(objName);
+            return IsVanillaName(clipName) || IsVanillaName(objName);
         }
 
         private void RefreshFileList()
@@ -674,7 +674,7 @@ namespace MineshaftElevatorMusic
             string[] raw = value.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
             for (int i = 0; i < raw.Length; i++)
             {
-                // Tokens are lowered here once, so MatchesAny and IsVanillaClip only lower the
+                // Tokens are lowered here once, so MatchesAny and IsVanillaName only lower the
                 // value they compare against.
                 raw[i] = raw[i].Trim().ToLowerInvariant();
             }
