@@ -373,8 +373,7 @@ namespace MineshaftElevatorMusic
                 string ext = SupportedExtensions[i];
                 // Only the top folder is searched, so subfolders are ignored. Each file is stored
                 // once, under its full path.
-                string[] found = Directory.GetFiles(_musicFolder, "*" + ext, SearchOption.TopDirectoryOnly);
-                _files.AddRange(found);
+                _files.AddRange(Directory.GetFiles(_musicFolder, "*" + ext, SearchOption.TopDirectoryOnly));
             }
 
             _log.LogInfo($"Found {_files.Count} music files in {_musicFolder}");
